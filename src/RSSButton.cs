@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class RSSButton : MonoBehaviour {
+  public UILabel title;
+  public UILabel body;
+}
