@@ -3,7 +3,7 @@ using System.Diagnostics;
 using Svelto.Tasks;
 using Debug = UnityEngine.Debug;
 
-public class CheckIfRunninTask : Task
+public class CheckIfRunninTask : Task, ITask
 {
     public CheckIfRunninTask(string processName, Stages stage, Action<Stages, Action> criticalError)
     {

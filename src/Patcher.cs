@@ -82,7 +82,7 @@ public class Patcher : MonoBehaviour
 
     private IEnumerator PingIt()
     {
-        Ping pingSender = new Ping("8.8.8.8");
+        Ping pingSender = new Ping(PlayerPrefs.GetString("pingAddress", "8.8.8.8"));
         DateTime time = DateTime.UtcNow;
         bool itsAllRight = true;
         while (!pingSender.isDone && itsAllRight)
@@ -778,9 +778,9 @@ public class Patcher : MonoBehaviour
     private string FetchFinalURL(bool main, string url)
     {
         if (main)
-            return _urlData.cdnURL + url;
+            return _urlData.mainCDNURL + url;
         else
-            return _urlData.altURL + url;
+            return _urlData.altCDNURL + url;
     }
 
     private void OnDownloadError(Exception error, string url, string filename, uint retries)
