@@ -4,8 +4,8 @@ using Svelto.Tasks;
 using UnityEngine;
 
 /// <summary>
-/// Downloads one file, relative to the main CDN (or to the game URL) unless its url is absolute, and hands
-/// the text or the bytes on. A failed download calls the critical error with a retry that downloads again.
+/// Downloads one file, relative to the main CDN (or to the game URL) unless its url is absolute, is done,
+/// and hands the text or the bytes on. A failed download calls the critical error with a retry that downloads again.
 /// </summary>
 public class DownloadFileTask : Task, ITaskChain
 {
@@ -56,15 +56,16 @@ public class DownloadFileTask : Task, ITaskChain
                 yield break;
             }
 
+            GA.API.Design.NewEvent("Step:" + _stage);
+            isDone = true;
+            executeOnComplete(true);
+
+            // Last, so that an error found in the data shows over the next step's label.
             if (_onText != null)
                 _onText(www.text);
             else
                 _onBytes(www.bytes);
         }
-
-        GA.API.Design.NewEvent("Step:" + _stage);
-        isDone = true;
-        executeOnComplete(true);
     }
 
     string FullURL()
@@ -72,8 +73,7 @@ public class DownloadFileTask : Task, ITaskChain
         if (_url.Contains("://"))
             return _url;
 
-        string root = _fromGameURL ? _urlData.gameURL : _urlData.mainCDNURL;
-        return root.TrimEnd('/') + "/" + _url.TrimStart('/');
+        return (_fromGameURL ? _urlData.gameURL : _urlData.mainCDNURL) + _url;
     }
 
     readonly Stages _stage;
