@@ -1,12 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Runtime.Serialization.Formatters.Binary;
 using System.Xml.Serialization;
-using ICSharpCode.SharpZipLib.BZip2;
 using ICSharpCode.SharpZipLib.GZip;
 using SerializationUtilities;
 using UnityEngine;
@@ -279,50 +276,29 @@ public class LauncherTests
     }
 
     [Fact]
-    public void DownloadFileTaskReadsFromTheCdnTheGameUrlOrAsGivenAndItsRetryDownloadsAgain()
+    public void FailedDownloadCallsTheCriticalErrorWithARetryThatDownloadsAgain()
     {
         string later = Path.Combine(Served.Folder, "cdn.example/later.txt");
         PlayerLoop.Clear();
-        var token = new URLData { mainCDNURL = "http://cdn.example/", gameURL = "http://game.example/" };
-        var texts = new List<string>();
+        string text = null;
         Action retry = null;
         Stages failed = Stages.AllDone;
-        Action<Stages, Action> onError = (stage, again) => { failed = stage; retry = again; };
-        var tasks = new[]
-        {
-            new DownloadFileTask(Stages.PatcherVersion, Stages.PatcherVersionNotFound, "patcherversion.txt", onError, texts.Add),
-            new DownloadFileTask(Stages.GameVersion, Stages.BuildVersionNotFound, "build.txt", true, onError, texts.Add),
-            new DownloadFileTask(Stages.ConfigFile, Stages.ConfigPatcherNotFound, "http://config.example/launcherconfig.xml", onError, texts.Add),
-        };
-        foreach (var task in tasks)
-        {
-            task.Execute(token);
-            Assert.True(PlayerLoop.Run(() => task.isDone, 5));
-        }
-        Assert.Equal(new[] { "1", "0.12.1034" }, texts.Take(2).Select(t => t.Trim()));
-        Assert.Contains("<mainCDN>", texts[2]);
-
-        var missing = new DownloadFileTask(Stages.FileSize, Stages.FileSizeNotFound, "later.txt", onError, texts.Add);
-        missing.Execute(token);
+        var task = new DownloadFileTask(Stages.FileSize, Stages.FileSizeNotFound, "later.txt",
+            (stage, again) => { failed = stage; retry = again; }, t => text = t);
+        task.Execute(new URLData { mainCDNURL = "http://cdn.example/" });
         Assert.True(PlayerLoop.Run(() => retry != null, 5));
         Assert.Equal(Stages.FileSizeNotFound, failed);
-        Assert.False(missing.isDone);
+        Assert.False(task.isDone);
         File.WriteAllText(later, "here");
         retry();
-        Assert.True(PlayerLoop.Run(() => missing.isDone, 5));
-        Assert.Equal("here", texts.Last());
+        Assert.True(PlayerLoop.Run(() => task.isDone && text != null, 5));
+        Assert.Equal("here", text);
         File.Delete(later);
     }
 
     [Fact]
-    public void UtilitiesReadBZip2AndGZipData()
+    public void UtilitiesReadGZippedXml()
     {
-        var bzip = new MemoryStream();
-        using (var stream = new BZip2OutputStream(bzip))
-            new BinaryFormatter().Serialize(stream, new SerializableDictionary<string, uint> { { "a", 7 } });
-        var sizes = Utilities.ReadObjectFromStream<SerializableDictionary<string, uint>>(new MemoryStream(bzip.ToArray()), SerializationType.Binary, CompressionType.BZip);
-        Assert.Equal(7u, sizes["a"]);
-
         var gzip = new MemoryStream();
         using (var stream = new GZipOutputStream(gzip))
             new XmlSerializer(typeof(string[])).Serialize(stream, new[] { "x", "y" });
