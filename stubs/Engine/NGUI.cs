@@ -75,8 +75,8 @@ public class TweenAlpha : MonoBehaviour
     void Update()
     {
         _elapsed += Time.deltaTime;
-        float t = _duration <= 0 ? 1 : System.Math.Min(1, _elapsed / _duration);
-        widget.alpha = _from + (_to - _from) * t;
+        float t = _duration <= 0 ? 1 : _elapsed / _duration;
+        widget.alpha = t >= 1 ? _to : _from + (_to - _from) * t;
     }
 }
 
