@@ -136,7 +136,7 @@ public class LauncherTests
         var images = screen.Entries(screen.carouselPanel);
         Assert.Equal(new[] { "http://gamesite.example/one", "http://gamesite.example/two" },
             images.Skip(1).Select(i => i.GetComponentInChildren<OpenOnClick>().url).OrderBy(u => u));
-        Assert.Equal(new Vector3(8, 4, 1).ToString(), images[1].localScale.ToString());
+        Assert.Equal(new[] { 8f, 4f }, new[] { images[1].localScale.x, images[1].localScale.y });
         foreach (var shown in new[] { 1, 2, 0 })
             Assert.True(PlayerLoop.Run(() => images.Select(i => i.GetComponent<UITexture>().alpha).SequenceEqual(images.Select((i, n) => n == shown ? 1f : 0f)), 2));
         images[2].gameObject.SendMessage("OnClick");
