@@ -47,6 +47,10 @@ public class CheckIfRunninTask : Task, ITask
                     OnCriticalError(Stages.ProcessCheckError, delegate { Execute(); });
                     return;
                 }
+                finally
+                {
+                    p.Dispose();
+                }
             }
         }
         catch (Exception e)

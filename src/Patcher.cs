@@ -244,7 +244,7 @@ public class Patcher : MonoBehaviour
             Debug.LogError(e.StackTrace);
         }
 
-        CriticalError(Stages.BuildVersionNotFound, ExecuteSteps);
+        CriticalError(Stages.PatcherVersionNotFound, ExecuteSteps);
     }
 
     private void OnSignatureDownloaded(byte[] bytes)
@@ -546,39 +546,36 @@ public class Patcher : MonoBehaviour
 
     IEnumerator ExtractSingleFile(string filename)
     {
-        using (FileStream stream = new FileStream("compressed/" + filename, FileMode.Open))
+        using (MemoryStream decompress = new MemoryStream())
         {
-            lock (_locker)
-                ++_fileDecompressing;
-
-            using (MemoryStream decompress = new MemoryStream())
+            Exception error = null;
+            try
             {
-                Exception error = null;
-                try
-                {
+                using (FileStream stream = new FileStream("compressed/" + filename, FileMode.Open))
                     Utilities.DecompressGZip(stream, decompress);
-                    HashInfo data = _hashlist[filename];
+                HashInfo data = _hashlist[filename];
 
-                    if (decompress.Length.CompareTo(data.fileSize) != 0 ||
-                        !SaveNewFile(filename, data, decompress))
-                    {
-                        PushDecompressionError(filename, decompress.Length, data.fileSize);
-                    }
-                    else
-                    {
-                        Console.WriteLine("File correctly saved: " + filename);
-                    }
-                }
-                catch (Exception e)
+                if (decompress.Length.CompareTo(data.fileSize) != 0 ||
+                    !SaveNewFile(filename, data, decompress))
                 {
-                    error = e;
-                    Debug.LogError("Impossible to decompress: " + filename);
+                    PushDecompressionError(filename, decompress.Length, data.fileSize);
                 }
+                else
+                {
+                    lock (_locker)
+                        ++_fileDecompressing;
+                    Console.WriteLine("File correctly saved: " + filename);
+                }
+            }
+            catch (Exception e)
+            {
+                error = e;
+                Debug.LogError("Impossible to decompress: " + filename);
+            }
 
-                if (error != null)
-                {
-                    PushDecompressionError(error);
-                }
+            if (error != null)
+            {
+                PushDecompressionError(error);
             }
         }
 

@@ -167,7 +167,10 @@ public class Starter : MonoBehaviour
 	 	{
 			var index = chars[i].IndexOf(';');
 			if (index < 0)
+			{
+				chars[i] = "&#" + chars[i];
 				continue;
+			}
 			string num = chars[i].Substring(0, index);
 
 			try
@@ -177,7 +180,7 @@ public class Starter : MonoBehaviour
 				int value = Convert.ToInt32(num, 10);
 				chars[i] = Convert.ToChar(value) + chars[i].Substring(index + 1);
 	    	}
-			catch{ } // skip invalid digit
+			catch{ chars[i] = "&#" + chars[i]; } // keep an invalid piece as it was
 	 	}
 		
 		return string.Join(string.Empty, chars);

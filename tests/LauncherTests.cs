@@ -23,9 +23,14 @@ public static class Served
             Directory.CreateDirectory(Path.GetDirectoryName(folder + file.Substring(content.Length)));
             File.Copy(file, folder + file.Substring(content.Length));
         }
-        Server.Publish(folder + "/game", folder + "/cdn.example", folder + "/cdn-alt.example");
+        Publish(folder);
         WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + new Server(folder, 0).port);
         return folder;
+    }
+
+    public static void Publish(string folder)
+    {
+        Server.Publish(folder + "/game", folder + "/cdn.example", folder + "/cdn-alt.example");
     }
 
     public static string Cdn(string host, string file)
@@ -78,16 +83,28 @@ public class LauncherTests
     [Fact]
     public void BringsAnEmptyInstallFolderUpToDateThenFetchesOnlyWhatChangedAndDeletesWhatIsNotListed()
     {
-        var screen = Served.Launch();
-        string install = Directory.GetCurrentDirectory(), game = Path.Combine(Served.Folder, "game");
-        Assert.True(screen.startButton.isEnabled, screen.Show());
-        Assert.Equal(Stage.Strings[12], screen.patcher.labelProgressText.text);
-        Assert.Equal(1f, screen.patcher.progressBar.sliderValue);
-        Assert.Equal("Version Found:0.12.1034", screen.patcher.versionNumber.text);
-        Assert.Equal("http://cdn.example/", PlayerPrefs.GetString("mainCDN"));
-        foreach (string file in Directory.GetFiles(game, "*", SearchOption.AllDirectories))
-            Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(install + file.Substring(game.Length)));
+        string game = Path.Combine(Served.Folder, "game");
+        // Large enough that unpacking it outlasts a few frames.
+        File.WriteAllBytes(game + "/assetbundles/large.bundle", new byte[8 << 20]);
+        Served.Publish(Served.Folder);
+        try
+        {
+            var screen = Served.Launch();
+            Assert.True(screen.startButton.isEnabled, screen.Show());
+            Assert.Equal(Stage.Strings[12], screen.patcher.labelProgressText.text);
+            Assert.Equal(1f, screen.patcher.progressBar.sliderValue);
+            Assert.Equal("Version Found:0.12.1034", screen.patcher.versionNumber.text);
+            Assert.Equal("http://cdn.example/", PlayerPrefs.GetString("mainCDN"));
+            foreach (string file in Directory.GetFiles(game, "*", SearchOption.AllDirectories))
+                Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(file.Substring(game.Length + 1)));
+        }
+        finally
+        {
+            File.Delete(game + "/assetbundles/large.bundle");
+            Served.Publish(Served.Folder);
+        }
 
+        string install = Directory.GetCurrentDirectory();
         Directory.Delete("compressed", true);
         Assert.True(Served.Launch(install).startButton.isEnabled);
         Assert.False(Directory.Exists("compressed"));
@@ -238,6 +255,10 @@ public class LauncherTests
         try
         {
             var screen = Served.Launch();
+            Served.AssertDialog(screen, Stages.DecompressError);
+            File.Delete("compressed/readme.txt");
+            screen.errorDialog.retryButton.SendMessage("OnClick");
+            Assert.True(PlayerLoop.Run(() => screen.settled, 30));
             Served.AssertDialog(screen, Stages.DecompressError);
             File.WriteAllBytes("compressed/readme.txt", good);
             Served.Retry(screen);

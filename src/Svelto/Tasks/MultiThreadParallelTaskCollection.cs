@@ -7,7 +7,7 @@ namespace Svelto.Tasks
 {
     /// <summary>
     /// Run by its runner, it runs its tasks in parallel on threads, at most maxConcurrentTasks at once, and
-    /// ends, raising onComplete, when all have ended. Stopping the runner stops it without onComplete.
+    /// ends, raising onComplete, when all have ended. Stopping the runner stops it for good, without onComplete.
     /// </summary>
     public class MultiThreadParallelTaskCollection : IEnumerator
     {
@@ -17,6 +17,12 @@ namespace Svelto.Tasks
         readonly uint _maxConcurrentTasks;
         readonly Queue<IEnumerator> _tasks = new Queue<IEnumerator>();
         int _running = -1;
+        volatile bool _stopped;
+
+        bool stopped
+        {
+            get { return _stopped || (_stopped = _runner.stopped); }
+        }
 
         public MultiThreadParallelTaskCollection(IRunner runner) : this(runner, (uint) Environment.ProcessorCount)
         {
@@ -47,7 +53,7 @@ namespace Svelto.Tasks
                     new Thread(Work) {IsBackground = true}.Start();
             }
 
-            if (_runner.stopped)
+            if (stopped)
                 return false;
             if (Thread.VolatileRead(ref _running) > 0)
                 return true;
@@ -63,7 +69,7 @@ namespace Svelto.Tasks
 
         void Work()
         {
-            while (!_runner.stopped)
+            while (!stopped)
             {
                 IEnumerator task;
                 lock (_tasks)
@@ -74,7 +80,7 @@ namespace Svelto.Tasks
                 }
 
                 IEnumerator steps = TaskRoutine.Flatten(task);
-                while (!_runner.stopped && (_runner.paused || steps.MoveNext()))
+                while (!stopped && (_runner.paused || steps.MoveNext()))
                     if (_runner.paused)
                         Thread.Sleep(1);
             }
