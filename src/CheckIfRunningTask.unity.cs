@@ -3,13 +3,13 @@ using System.Diagnostics;
 using Svelto.Tasks;
 using Debug = UnityEngine.Debug;
 
-public class CheckIfRunninTask : Task, ITask
+public class CheckIfRunningTask : Task, ITask
 {
-    public CheckIfRunninTask(string processName, Stages stage, Action<Stages, Action> criticalError)
+    public CheckIfRunningTask(string processName, Stages stage, Action<Stages, Action> criticalError)
     {
         _processName = processName;
         _stage = stage;
-        OnCriticalError = criticalError;
+        _onCriticalError = criticalError;
     }
 
     public void Execute()
@@ -29,7 +29,7 @@ public class CheckIfRunninTask : Task, ITask
                     if (!p.HasExited && p.ProcessName == _processName &&
                         p.Id != Process.GetCurrentProcess().Id)
                     {
-                        OnCriticalError(_stage, delegate { Execute(); });
+                        _onCriticalError(_stage, delegate { Execute(); });
 
                         return;
                     }
@@ -44,7 +44,7 @@ public class CheckIfRunninTask : Task, ITask
                     Debug.LogError(e.Message);
                     Debug.LogError(e.StackTrace);
 
-                    OnCriticalError(Stages.ProcessCheckError, delegate { Execute(); });
+                    _onCriticalError(Stages.ProcessCheckError, delegate { Execute(); });
                     return;
                 }
                 finally
@@ -60,7 +60,7 @@ public class CheckIfRunninTask : Task, ITask
             Debug.LogError(e.Message);
             Debug.LogError(e.StackTrace);
 
-            OnCriticalError(Stages.ProcessCheckError, delegate { Execute(); });
+            _onCriticalError(Stages.ProcessCheckError, delegate { Execute(); });
             return;
         }
         isDone = true;
@@ -69,5 +69,5 @@ public class CheckIfRunninTask : Task, ITask
 
     string _processName;
     Stages _stage;
-    Action<Stages, Action> OnCriticalError;
+    Action<Stages, Action> _onCriticalError;
 }

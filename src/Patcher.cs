@@ -113,9 +113,9 @@ public class Patcher : MonoBehaviour
         SerialTaskCollection seq = new SerialTaskCollection(_urlData);
         labelProgressText.text = Stage.Strings[1];
 
-        seq.Add(new CheckIfRunninTask("updateprocess", Stages.UpdaterIsRunning, CriticalError));
+        seq.Add(new CheckIfRunningTask("updateprocess", Stages.UpdaterIsRunning, CriticalError));
 
-        seq.Add(new CheckIfRunninTask("Robocraft", Stages.GameIsRunning, CriticalError).OnComplete((b) =>
+        seq.Add(new CheckIfRunningTask("Robocraft", Stages.GameIsRunning, CriticalError).OnComplete((b) =>
             labelProgressText.text = Stage.Strings[2]));
 
         seq.Add(
