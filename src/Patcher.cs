@@ -111,35 +111,35 @@ public class Patcher : MonoBehaviour
         _urlData = new URLData();
 
         SerialTaskCollection seq = new SerialTaskCollection(_urlData);
-        labelProgressText.text = Stage.Strings[1];
+        labelProgressText.text = Stage.Strings[(int) Stages.CheckingGameRunning];
 
         seq.Add(new CheckIfRunningTask("updateprocess", Stages.UpdaterIsRunning, CriticalError));
 
         seq.Add(new CheckIfRunningTask("Robocraft", Stages.GameIsRunning, CriticalError).OnComplete((b) =>
-            labelProgressText.text = Stage.Strings[2]));
+            labelProgressText.text = Stage.Strings[(int) Stages.ConfigFile]));
 
         seq.Add(
             new DownloadFileTask(Stages.ConfigFile, Stages.ConfigPatcherNotFound,
                     "http://config.example/launcherconfig.xml", CriticalError, OnLauncherConfigComplete)
-                .OnComplete((b) => labelProgressText.text = Stage.Strings[3])
+                .OnComplete((b) => labelProgressText.text = Stage.Strings[(int) Stages.PatcherVersion])
             );
 
         seq.Add(
             new DownloadFileTask(Stages.PatcherVersion, Stages.PatcherVersionNotFound, "patcherversion.txt",
                     CriticalError, OnPatcherVersionDownloaded)
-                .OnComplete((b) => labelProgressText.text = Stage.Strings[4])
+                .OnComplete((b) => labelProgressText.text = Stage.Strings[(int) Stages.GameVersion])
             );
 
         seq.Add(
             new DownloadFileTask(Stages.GameVersion, Stages.BuildVersionNotFound, "build.txt", true, CriticalError,
                     OnGameVersionDownloaded)
-                .OnComplete((b) => labelProgressText.text = Stage.Strings[6])
+                .OnComplete((b) => labelProgressText.text = Stage.Strings[(int) Stages.Signature])
             );
 
         seq.Add(
             new DownloadFileTask(Stages.Signature, Stages.SignatureNotValid, "compressedassets/hash.sign", CriticalError,
                     OnSignatureDownloaded)
-                .OnComplete((b) => labelProgressText.text = Stage.Strings[0])
+                .OnComplete((b) => labelProgressText.text = Stage.Strings[(int) Stages.Hashing])
             );
 
 
@@ -255,7 +255,8 @@ public class Patcher : MonoBehaviour
     private void OnHashListDownloaded(byte[] bytes)
     {
         int result = BuildEncryption.VerifySignedHash(bytes, _signature);
-        if ((result == 0) || (Application.isEditor && (result != 2)))
+        if ((result == (int) ErrorType.NoError) ||
+            (Application.isEditor && (result != (int) ErrorType.ExceptionEncounteredError)))
         {
             try
             {
@@ -340,7 +341,7 @@ public class Patcher : MonoBehaviour
 
     private void PostDownloadSteps()
     {
-        labelProgressText.text = Stage.Strings[12];
+        labelProgressText.text = Stage.Strings[(int) Stages.AllDone];
         startButton.Enable();
         progressBar.sliderValue = 1f;
 
@@ -383,8 +384,8 @@ public class Patcher : MonoBehaviour
 
     private void ShowMustUpdateWindow()
     {
-        labelProgressText.text = Stage.Strings[21];
-        Debug.LogError(Stage.Messages[21]);
+        labelProgressText.text = Stage.Strings[(int) Stages.OutdatedPatcher];
+        Debug.LogError(Stage.Messages[(int) Stages.OutdatedPatcher]);
         errorDialog.ShowUpdatePanel(_currentVersion);
     }
 
@@ -451,7 +452,7 @@ public class Patcher : MonoBehaviour
 
     IEnumerator CheckFiles()
     {
-        labelProgressText.text = Stage.Strings[8];
+        labelProgressText.text = Stage.Strings[(int) Stages.CheckingLocalFiles];
         _fileChecked = false;
         StartMultiThreadCheck();
         while (!_fileChecked)
@@ -533,7 +534,7 @@ public class Patcher : MonoBehaviour
 
     void AsyncExtract()
     {
-        labelProgressText.text = Stage.Strings[10];
+        labelProgressText.text = Stage.Strings[(int) Stages.Installing];
 
         _fileDecompressing = 0;
         _tasks = new MultiThreadParallelTaskCollection(_runner);
@@ -735,7 +736,7 @@ public class Patcher : MonoBehaviour
             string originalURL = url;
 
             url = FetchFinalURL((retries & 1u)==0u, url);
-            labelProgressText.text = Stage.Strings[9];
+            labelProgressText.text = Stage.Strings[(int) Stages.Patching];
             string destinationFile = "compressed/" + filename;
             CreateFolderIfNotExist(destinationFile);
 
