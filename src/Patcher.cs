@@ -44,7 +44,7 @@ public class Patcher : MonoBehaviour
     private volatile bool _fileChecked;
     private volatile float _fileDecompressing;
     private TaskRoutine _initialTasks;
-    private MultiThreadRunner _mt;
+    private MultiThreadRunner _checkRunner;
     private readonly HashSet<string> _directoryCreated;
     private volatile int _filesLeftToCheck;
     private MultiThreadParallelTaskCollection _tasks;
@@ -207,7 +207,7 @@ public class Patcher : MonoBehaviour
                 GA.API.Design.NewEvent("Download new version", buildversion);
             }
 
-            versionNumber.text = "Version Found:" + text.Trim();
+            versionNumber.text = "Version Found:" + text;
             return;
         }
         catch (Exception e)
@@ -225,11 +225,9 @@ public class Patcher : MonoBehaviour
     {
         try
         {
-            string text = result;
-            string launcherVe = text.Trim();
-            int iLauncherVe = Convert.ToInt32(launcherVe);
+            int latestVersion = Convert.ToInt32(result.Trim());
             int launcher = Convert.ToInt32(_currentVersion);
-            if (launcher < iLauncherVe && !Application.isEditor)
+            if (launcher < latestVersion && !Application.isEditor)
             {
                 ShowMustUpdateWindow();
                 TaskRunner.Instance.Stop();
@@ -389,8 +387,6 @@ public class Patcher : MonoBehaviour
         errorDialog.ShowUpdatePanel(_currentVersion);
     }
 
-    private static Action cb;
-
     IEnumerator InitBars()
     {
         while (true)
@@ -443,7 +439,7 @@ public class Patcher : MonoBehaviour
                 float factor = sum / _downloads.Count;
                 progressBar.sliderValue = factor;
                 progressMB.text = (_totalSize * factor / (1024.0f * 1024.0f)).ToString("f1") + "MB/";
-                progressMB.text += ((float) _totalSize / (1024.0f * 1024.0f)).ToString("f1") + "MB";
+                progressMB.text += (_totalSize / (1024.0f * 1024.0f)).ToString("f1") + "MB";
             }
             else
                 progressBar.sliderValue = 1;
@@ -468,21 +464,21 @@ public class Patcher : MonoBehaviour
 
         _canUpdateLocalFilesChecking = true;
         _filesLeftToCheck = _hashlist.Count;
-        _mt = new MultiThreadRunner();
+        _checkRunner = new MultiThreadRunner();
 
-        _mt.StartCoroutine(UpdateFiles());
+        _checkRunner.StartCoroutine(UpdateFiles());
     }
 
     IEnumerator UpdateFiles()
     {
-        MultiThreadParallelTaskCollection mptptc = new MultiThreadParallelTaskCollection(_mt, TOTAL_RETRIES);
+        MultiThreadParallelTaskCollection fileChecks = new MultiThreadParallelTaskCollection(_checkRunner, TOTAL_RETRIES);
 
-        foreach (KeyValuePair<string, HashInfo> kvs in _hashlist)
-            mptptc.Add(UpdateFile(kvs.Key, kvs.Value));
+        foreach (KeyValuePair<string, HashInfo> kvp in _hashlist)
+            fileChecks.Add(UpdateFile(kvp.Key, kvp.Value));
 
-        mptptc.onComplete += () => _fileChecked = true;
+        fileChecks.onComplete += () => _fileChecked = true;
 
-        yield return mptptc;
+        yield return fileChecks;
     }
 
     bool IsFileInvalid(string name, HashInfo data, FileInfo info)
@@ -495,23 +491,21 @@ public class Patcher : MonoBehaviour
     {
         try
         {
-            string localName = name;
-
-            FileInfo info = new FileInfo(localName);
+            FileInfo info = new FileInfo(name);
             lock (_locker) --_filesLeftToCheck;
-            if (IsFileInvalid(localName, data, info))
+            if (IsFileInvalid(name, data, info))
             {
                 lock (_locker)
-                    _fileToDecompress.Add(localName);
+                    _fileToDecompress.Add(name);
 
-                Console.WriteLine("file must be downloaded " + localName);
+                Console.WriteLine("file must be downloaded " + name);
 
                 _downloads.Enqueue(name);
             }
             else
             {
                 lock (_locker)
-                    _totalSize -= _fileSizes["ClientBuild\\" + localName];
+                    _totalSize -= _fileSizes["ClientBuild\\" + name];
             }
         }
         catch (Exception e)
@@ -526,7 +520,7 @@ public class Patcher : MonoBehaviour
             });
 
             lock (_locker)
-                _mt.StopAllCoroutines();
+                _checkRunner.StopAllCoroutines();
         }
 
         yield return null;
@@ -556,7 +550,7 @@ public class Patcher : MonoBehaviour
                     Utilities.DecompressGZip(stream, decompress);
                 HashInfo data = _hashlist[filename];
 
-                if (decompress.Length.CompareTo(data.fileSize) != 0 ||
+                if (decompress.Length != data.fileSize ||
                     !SaveNewFile(filename, data, decompress))
                 {
                     PushDecompressionError(filename, decompress.Length, data.fileSize);
@@ -648,16 +642,16 @@ public class Patcher : MonoBehaviour
 
     private void CreateFolderIfNotExist(string name)
     {
-        string filename = Path.GetDirectoryName(name);
-        if (filename != null && filename != string.Empty)
+        string directoryName = Path.GetDirectoryName(name);
+        if (!string.IsNullOrEmpty(directoryName))
         {
-            bool directoryAlreadyCreated = _directoryCreated.Contains(filename);
+            bool directoryAlreadyCreated = _directoryCreated.Contains(directoryName);
 
             if (!directoryAlreadyCreated)
             {
-                DirectoryInfo directory = new DirectoryInfo(filename);
+                DirectoryInfo directory = new DirectoryInfo(directoryName);
                 directory.Create();
-                _directoryCreated.Add(filename);
+                _directoryCreated.Add(directoryName);
             }
         }
     }
@@ -742,34 +736,34 @@ public class Patcher : MonoBehaviour
 
             Console.WriteLine("start new download: " + url + " retry " + retries);
 
-            DisposableWWW send = new DisposableWWW(url);
-            _downloadProgress.Add(send);
+            DisposableWWW download = new DisposableWWW(url);
+            _downloadProgress.Add(download);
 
-            TaskRoutine checkIfStuck = TaskRunner.Instance.CreateTask(CheckIfStuck(send));
+            TaskRoutine checkIfStuck = TaskRunner.Instance.CreateTask(CheckIfStuck(download));
             checkIfStuck.Start();
-            yield return send.www;
+            yield return download.www;
             checkIfStuck.Stop();
 
-            DownloadComplete(send, filename, destinationFile, error => OnDownloadError(error, originalURL, filename, retries));
+            DownloadComplete(download, filename, destinationFile, error => OnDownloadError(error, originalURL, filename, retries));
         }
 
         yield return null;
     }
 
-    IEnumerator CheckIfStuck(DisposableWWW r)
+    IEnumerator CheckIfStuck(DisposableWWW download)
     {
-        float oldprogress = 0.0f;
+        float oldProgress = 0.0f;
 
-        while (!r.www.isDone)
+        while (!download.www.isDone)
         {
             yield return new WaitForSeconds(5.0f);
-            if (System.Math.Abs(oldprogress - r.www.progress) < float.Epsilon)
+            if (Math.Abs(oldProgress - download.www.progress) < float.Epsilon)
             {
-                r.DisposeWithError();
+                download.DisposeWithError();
                 yield break;
             }
 
-            oldprogress = r.www.progress;
+            oldProgress = download.www.progress;
         }
     }
 
@@ -803,9 +797,8 @@ public class Patcher : MonoBehaviour
         yield return DownloadFromURL(filename, url, retries);
     }
 
-    private void DownloadComplete(DisposableWWW send, string filename, string destinationFile, Action<Exception> action)
+    private void DownloadComplete(DisposableWWW www, string filename, string destinationFile, Action<Exception> action)
     {
-        DisposableWWW www = send;
         try
         {
             if (www.www.error != null)
@@ -828,9 +821,8 @@ public class Patcher : MonoBehaviour
         TaskRunner.Instance.Run(DownloadNewFile());
     }
 
-    private void SaveDownloadedFile(DisposableWWW send, string filename, string destinationFile)
+    private void SaveDownloadedFile(DisposableWWW www, string filename, string destinationFile)
     {
-        DisposableWWW www = send;
         new FileInfo(destinationFile).Delete();
 
         using (FileStream file = new FileStream(destinationFile, FileMode.CreateNew))
