@@ -24,17 +24,17 @@ public class UIViewport : MonoBehaviour
     {
         if (topLeft != null && bottomRight != null)
         {
-            var topLeftWorld = sourceCamera.WorldToScreenPoint(topLeft.position);
-            var bottomRightWorld = sourceCamera.WorldToScreenPoint(bottomRight.position);
+            var topLeftScreen = sourceCamera.WorldToScreenPoint(topLeft.position);
+            var bottomRightScreen = sourceCamera.WorldToScreenPoint(bottomRight.position);
             
-            var WidthDiff = (bottomRightWorld.x - topLeftWorld.x) / Screen.width;
-            var negHeightDiff = (topLeftWorld.y - bottomRightWorld.y) / Screen.height;
+            var width = (bottomRightScreen.x - topLeftScreen.x) / Screen.width;
+            var height = (topLeftScreen.y - bottomRightScreen.y) / Screen.height;
             
             var viewport = new Rect(
-                topLeftWorld.x / Screen.width,
-                bottomRightWorld.y / Screen.height,
-                WidthDiff,
-                negHeightDiff);
+                topLeftScreen.x / Screen.width,
+                bottomRightScreen.y / Screen.height,
+                width,
+                height);
 
             float scaleY = fullSize * viewport.height;
 
