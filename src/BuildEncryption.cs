@@ -16,7 +16,7 @@ public class BuildEncryption : ScriptableObject
         }
     }
 
-    public static int VerifySignedHash(byte[] DataToVerify, byte[] SignedData)
+    public static int VerifySignedHash(byte[] dataToVerify, byte[] signedData)
     {
         /*
          * Verifies the signed data against the embedded public key
@@ -27,7 +27,7 @@ public class BuildEncryption : ScriptableObject
             var rsaCSP = new RSACryptoServiceProvider();
             rsaCSP.FromXmlString((Resources.Load("public") as TextAsset).text);
 
-            bool result = rsaCSP.VerifyData(DataToVerify, new SHA1CryptoServiceProvider(), SignedData);
+            bool result = rsaCSP.VerifyData(dataToVerify, new SHA1CryptoServiceProvider(), signedData);
             if (result)
             {
                 return (int)ErrorType.NoError;

@@ -11,7 +11,6 @@ public class BuildHasher : ScriptableObject
      
     public static string HashFile(string asset)
     {
-        string str = string.Empty;
         FileStream fs = new FileStream(asset, FileMode.Open, FileAccess.Read);
 
         byte[] buffer = new byte[fs.Length];
@@ -22,13 +21,13 @@ public class BuildHasher : ScriptableObject
         fs.Close();
         var sha1 = new SHA1CryptoServiceProvider(); 
         
-        str = Convert.ToBase64String(sha1.ComputeHash(buffer));
+        string hash = Convert.ToBase64String(sha1.ComputeHash(buffer));
 
         var md5 = new MD5CryptoServiceProvider();
 
-        str += Convert.ToBase64String(md5.ComputeHash(buffer));
+        hash += Convert.ToBase64String(md5.ComputeHash(buffer));
 
-        return str;
+        return hash;
 
     }
 }
