@@ -28,12 +28,12 @@ public class Starter : MonoBehaviour
 	#region CAROUSEL
 	private IEnumerator DownloadCarouselAndCreatePanel()
 	{
-		using( WWW rss = new WWW( "http://gamesite-net.example/carousel.xml" ) )
+		using( WWW carousel = new WWW( "http://gamesite-net.example/carousel.xml" ) )
 		{
-			yield return rss;
+			yield return carousel;
 			
-			if (rss.error == null)
-				CreateCarousel(rss.text);
+			if (carousel.error == null)
+				CreateCarousel(carousel.text);
 		}
 	}
 
