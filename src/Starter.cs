@@ -161,29 +161,29 @@ public class Starter : MonoBehaviour
 	{
 		// Only decimal references are decoded. For example, "a&#39;b" splits to "a" and "39;b",
 		// which rejoin as "a'b".
-		string[] chars = source.Split(new[]{"&#"}, StringSplitOptions.None);
+		string[] pieces = source.Split(new[]{"&#"}, StringSplitOptions.None);
 
-	 	for (var i = 1; i < chars.Length; i++)
+	 	for (var i = 1; i < pieces.Length; i++)
 	 	{
-			var index = chars[i].IndexOf(';');
+			var index = pieces[i].IndexOf(';');
 			if (index < 0)
 			{
-				chars[i] = "&#" + chars[i];
+				pieces[i] = "&#" + pieces[i];
 				continue;
 			}
-			string num = chars[i].Substring(0, index);
+			string num = pieces[i].Substring(0, index);
 
 			try
 			{
 				// Non-numeric codes and values outside the char range throw here and leave that
 				// piece unchanged.
 				int value = Convert.ToInt32(num, 10);
-				chars[i] = Convert.ToChar(value) + chars[i].Substring(index + 1);
+				pieces[i] = Convert.ToChar(value) + pieces[i].Substring(index + 1);
 	    	}
-			catch{ chars[i] = "&#" + chars[i]; } // keep an invalid piece as it was
+			catch{ pieces[i] = "&#" + pieces[i]; } // keep an invalid piece as it was
 	 	}
 		
-		return string.Join(string.Empty, chars);
+		return string.Join(string.Empty, pieces);
 	}
 	#endregion
 }
