@@ -91,7 +91,7 @@ public class LauncherTests
         {
             var screen = Served.Launch();
             Assert.True(screen.startButton.isEnabled, screen.Show());
-            Assert.Equal(Stage.Strings[12], screen.patcher.labelProgressText.text);
+            Assert.Equal(Stage.Strings[(int) Stages.AllDone], screen.patcher.labelProgressText.text);
             Assert.Equal(1f, screen.patcher.progressBar.sliderValue);
             Assert.Equal("Version Found:0.12.1034", screen.patcher.versionNumber.text);
             Assert.Equal("http://cdn.example/", PlayerPrefs.GetString("mainCDN"));
